@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace WindowsApplication34.Tests
+{
+    /// <summary>
+    /// An HttpListener on a loopback port that serves Files by URL path, also to requests sent to it
+    /// as a proxy; paths under /chunked/ are sent without a Content-Length, others get 404.
+    /// </summary>
+    public class TestServer : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+        public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+        public readonly string Address;
+
+        public TestServer()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            listener.Prefixes.Add("http://*:" + port + "/");
+            listener.Start();
+            Address = "http://127.0.0.1:" + port;
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        void Serve()
+        {
+            while (true)
+            {
+                HttpListenerContext c;
+                try { c = listener.GetContext(); } catch (Exception) { return; }
+                string path = c.Request.Url.AbsolutePath;
+                byte[] body;
+                if (!Files.TryGetValue(path, out body))
+                    c.Response.StatusCode = 404;
+                else
+                {
+                    if (path.StartsWith("/chunked/"))
+                        c.Response.SendChunked = true;
+                    else
+                        c.Response.ContentLength64 = body.Length;
+                    c.Response.OutputStream.Write(body, 0, body.Length);
+                }
+                c.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
+    }
+}
