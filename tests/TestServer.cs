@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
 
 namespace WindowsApplication34.Tests
 {
@@ -47,6 +48,17 @@ namespace WindowsApplication34.Tests
                     c.Response.OutputStream.Write(body, 0, body.Length);
                 }
                 c.Response.Close();
+            }
+        }
+
+        /// <summary>Pumps the UI thread's messages until done() holds or 20 seconds pass.</summary>
+        public static void PumpUntil(Func<bool> done)
+        {
+            DateTime end = DateTime.Now.AddSeconds(20);
+            while (!done() && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
             }
         }
 

@@ -260,8 +260,8 @@ namespace System.Net.Sockets
         {
             try
             {
-                // The wrapped methods take an HTTPDownloader argument, but BeginInvoke passes
-                // none; they ignore it and send this instance instead.
+                // The wrapped methods take an HTTPDownloader argument, so BeginInvoke passes this
+                // instance; they ignore it and send this instance to the subscribers themselves.
                 downloadHandle c = new downloadHandle(eventStateChanged);
                 downloadHandle c2 = new downloadHandle(eventProgressChanged);
                 downloadHandle c3 = new downloadHandle(eventSizeKnown);
@@ -269,13 +269,13 @@ namespace System.Net.Sockets
                 switch (e)
                 {
                     case callEvents.ConnectionStateChanged:
-                        f.BeginInvoke(c);
+                        f.BeginInvoke(c, this);
                         break;
                     case callEvents.FileSizeKnown:
-                        f.BeginInvoke(c3);
+                        f.BeginInvoke(c3, this);
                         break;
                     case callEvents.ProgressChanged:
-                        f.BeginInvoke(c2);
+                        f.BeginInvoke(c2, this);
                         break;
                 }
             } catch (Exception eee)
