@@ -4,6 +4,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
+using Xunit;
+
+// The tests share the UI thread's forms and WebRequest.DefaultWebProxy, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace WindowsApplication34.Tests
 {
