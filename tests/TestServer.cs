@@ -13,7 +13,8 @@ namespace WindowsApplication34.Tests
 {
     /// <summary>
     /// An HttpListener on a loopback port that serves Files by URL path, also to requests sent to it
-    /// as a proxy; paths under /chunked/ are sent without a Content-Length, others get 404.
+    /// as a proxy; paths under /chunked/ are sent without a Content-Length, and paths not in Files
+    /// get 404.
     /// </summary>
     public class TestServer : IDisposable
     {
