@@ -82,6 +82,11 @@ namespace WindowsApplication34.Tests
                 d = Download(form, server.Address + "/missing", folder + "a", seen);
                 Assert.Equal(new[] { "Error" }, seen);
                 Assert.Contains("404", d.lastError);
+
+                // A download that breaks off must release the file, so that it can be written again.
+                d = Download(form, TestServer.BreakOffServer() + "/b", folder + "b", new List<string>());
+                Assert.Equal(HTTPDownloader.ConnectionState.Error, d.connectionState);
+                File.WriteAllBytes(folder + "b", new byte[0]);
             }
         }
 

@@ -56,6 +56,28 @@ namespace WindowsApplication34.Tests
             }
         }
 
+        /// <summary>
+        /// Starts a one-request server that announces a body of 100000 bytes, sends half of it and
+        /// then resets the connection; returns its address.
+        /// </summary>
+        public static string BreakOffServer()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            new Thread(() =>
+            {
+                Socket s = server.AcceptSocket();
+                s.Receive(new byte[4096]);
+                s.Send(System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100000\r\n\r\n"));
+                s.Send(new byte[50000]);
+                Thread.Sleep(500);
+                s.LingerState = new LingerOption(true, 0);
+                s.Close();
+                server.Stop();
+            }) { IsBackground = true }.Start();
+            return "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port;
+        }
+
         /// <summary>Pumps the UI thread's messages until done() holds or 20 seconds pass.</summary>
         public static void PumpUntil(Func<bool> done)
         {

@@ -30,8 +30,8 @@ namespace System.Net.Sockets
         object _parent;
         private ConnectionState _connectionState = ConnectionState.Disconnected;
         /// <summary>
-        /// Stays -1 until the first chunk after the initial read has been counted, so handlers can
-        /// tell "no progress yet" from 0 percent.
+        /// Stays -1 until the first chunk after the initial read has been counted, and while the
+        /// server sends no length, so handlers can tell "no progress yet" from 0 percent.
         /// </summary>
         private double _currentProgress = -1;
         private long _fileSize = -1;
@@ -165,7 +165,7 @@ namespace System.Net.Sockets
             if (!(_downloadAddress.StartsWith("http://") || _downloadAddress.StartsWith("www.")))
                 throw (new ProtocolViolationException("The provided url is not valid (" + _downloadAddress + ")"));
 
-            HttpWebRequest http_req = (HttpWebRequest)HttpWebRequest.Create(_downloadAddress);
+            HttpWebRequest http_req = (HttpWebRequest)HttpWebRequest.Create(_downloadAddress.StartsWith("www.") ? "http://" + _downloadAddress : _downloadAddress);
             HttpWebResponse http_res = (HttpWebResponse)http_req.GetResponse();
             long length = http_res.ContentLength;
             http_res.Close();
@@ -194,10 +194,10 @@ namespace System.Net.Sockets
 
                 Diagnostics.Debug.WriteLine("Starting download of " + _downloadAddress);
 
-                HttpWebRequest http_req = (HttpWebRequest)HttpWebRequest.Create(_downloadAddress);
+                HttpWebRequest http_req = (HttpWebRequest)HttpWebRequest.Create(_downloadAddress.StartsWith("www.") ? "http://" + _downloadAddress : _downloadAddress);
                 // The state only changes to Connecting after the response has already arrived, so
                 // handlers never see it before the request is made.
-                HttpWebResponse http_res = (HttpWebResponse)http_req.GetResponse();
+                using HttpWebResponse http_res = (HttpWebResponse)http_req.GetResponse();
 
                 _connectionState = ConnectionState.Connecting;
                 this.EventHandler(callEvents.ConnectionStateChanged);
@@ -205,9 +205,9 @@ namespace System.Net.Sockets
                 _fileSize = http_res.ContentLength;
                 this.EventHandler(callEvents.FileSizeKnown);
 
-                IO.Stream resStream = http_res.GetResponseStream();
+                using IO.Stream resStream = http_res.GetResponseStream();
 
-                IO.FileStream fs = new IO.FileStream(_downloadFolder, IO.FileMode.Create);
+                using IO.FileStream fs = new IO.FileStream(_downloadFolder, IO.FileMode.Create);
                 byte[] ba = new byte[4096];
 
                 // The first chunk is read before the loop so that Connected is reported only once
@@ -230,10 +230,11 @@ namespace System.Net.Sockets
                     // ProgressChanged at the same value.
                     dl += size;
                     _downloaded = dl;
-                    // Example: 8192 of 16384 bytes gives 50.0. With an unknown length of -1 this
-                    // yields a negative value.
+                    // Example: 8192 of 16384 bytes gives 50.0. With an unknown length of -1 the
+                    // progress stays at -1.
                     double currentprogress = ((double)dl / ((double)http_res.ContentLength)) * 100.0;
-                    _currentProgress = currentprogress;
+                    if (http_res.ContentLength != -1)
+                        _currentProgress = currentprogress;
                     this.EventHandler(callEvents.ProgressChanged);
                 }
                 resStream.Close();
@@ -243,8 +244,8 @@ namespace System.Net.Sockets
 
             } catch (Exception eee)
             {
-                // Any failure, from validation, the network or file I/O, ends here; handlers read
-                // lastError for the message.
+                // Any failure, from validation, the network or file I/O, ends here, after the
+                // response and the file have been closed; handlers read lastError for the message.
                 _connectionState = ConnectionState.Error;
                 _lastError = eee.Message;
                 this.EventHandler(callEvents.ConnectionStateChanged);
@@ -260,8 +261,9 @@ namespace System.Net.Sockets
         {
             try
             {
-                // The wrapped methods take an HTTPDownloader argument, so BeginInvoke passes this
-                // instance; they ignore it and send this instance to the subscribers themselves.
+                // The wrapped methods take an HTTPDownloader argument, so BeginInvoke passes a copy
+                // of this instance taken now; they hand it to the subscribers, who so see the values
+                // as they were when the event was raised.
                 downloadHandle c = new downloadHandle(eventStateChanged);
                 downloadHandle c2 = new downloadHandle(eventProgressChanged);
                 downloadHandle c3 = new downloadHandle(eventSizeKnown);
@@ -269,13 +271,13 @@ namespace System.Net.Sockets
                 switch (e)
                 {
                     case callEvents.ConnectionStateChanged:
-                        f.BeginInvoke(c, this);
+                        f.BeginInvoke(c, this.MemberwiseClone());
                         break;
                     case callEvents.FileSizeKnown:
-                        f.BeginInvoke(c3, this);
+                        f.BeginInvoke(c3, this.MemberwiseClone());
                         break;
                     case callEvents.ProgressChanged:
-                        f.BeginInvoke(c2, this);
+                        f.BeginInvoke(c2, this.MemberwiseClone());
                         break;
                 }
             } catch (Exception eee)
@@ -290,7 +292,7 @@ namespace System.Net.Sockets
             // The subscriber list is read on the UI thread when the queued call runs, not at the
             // moment the event was raised.
             if (connectionStateChanged != null)
-                connectionStateChanged(this);
+                connectionStateChanged(e);
             }catch (Exception eee)
             {
                 MessageBox.Show(eee.Message);
@@ -301,7 +303,7 @@ namespace System.Net.Sockets
             try
             {
                 if (progressChanged != null)
-                    progressChanged(this);
+                    progressChanged(e);
             } catch (Exception eee)
             {
                 MessageBox.Show(eee.Message);
@@ -312,7 +314,7 @@ namespace System.Net.Sockets
             try
             {
                 if (fileSizeKnown != null)
-                    fileSizeKnown(this);
+                    fileSizeKnown(e);
             } catch (Exception eee)
             {
                 MessageBox.Show(eee.Message);
