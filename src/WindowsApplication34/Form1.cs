@@ -68,7 +68,7 @@ namespace WindowsApplication34
 		{
             try
             {
-                System.Net.Sockets.HTTPDownloader d = new System.Net.Sockets.HTTPDownloader("http://files.example/user1/evolution_final.jpg", "C:\\evo.jpg", (Form)this);
+                System.Net.Sockets.HTTPDownloader d = new System.Net.Sockets.HTTPDownloader("http://files.example/user1/evolution_final.jpg", "C:\\evo.jpg", this);
                 // fileSizeKnown is left unsubscribed, so size notifications are raised but
                 // ignored.
                 d.connectionStateChanged += new System.Net.Sockets.HTTPDownloader.downloadHandle(state);
@@ -82,7 +82,7 @@ namespace WindowsApplication34
         /// <summary>
         /// Adds a 100x100 button at the top-left corner; it runs once for each completed download.
         /// </summary>
-        public void lol()
+        public void addButton()
         {
             Button b = new Button();
             b.Text = "gangastas paradise";
@@ -97,7 +97,7 @@ namespace WindowsApplication34
                 case System.Net.Sockets.HTTPDownloader.ConnectionState.DownloadComplete:
                     // The handler is already running on the UI thread, so this BeginInvoke only
                     // queues the control creation for later rather than changing threads.
-                    NoArgDelegate d = new NoArgDelegate(lol);
+                    NoArgDelegate d = new NoArgDelegate(addButton);
                     BeginInvoke(d);
                     break;
             }
