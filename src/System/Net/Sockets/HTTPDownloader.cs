@@ -200,10 +200,10 @@ namespace System.Net.Sockets
                 using HttpWebResponse http_res = (HttpWebResponse)http_req.GetResponse();
 
                 _connectionState = ConnectionState.Connecting;
-                this.EventHandler(callEvents.ConnectionStateChanged);
+                this.raiseEvent(callEvents.ConnectionStateChanged);
 
                 _fileSize = http_res.ContentLength;
-                this.EventHandler(callEvents.FileSizeKnown);
+                this.raiseEvent(callEvents.FileSizeKnown);
 
                 using IO.Stream resStream = http_res.GetResponseStream();
 
@@ -218,7 +218,7 @@ namespace System.Net.Sockets
                 int dl = size;
 
                 _connectionState = ConnectionState.Connected;
-                this.EventHandler(callEvents.ConnectionStateChanged);
+                this.raiseEvent(callEvents.ConnectionStateChanged);
 
 
 
@@ -235,12 +235,12 @@ namespace System.Net.Sockets
                     double currentprogress = ((double)dl / ((double)http_res.ContentLength)) * 100.0;
                     if (http_res.ContentLength != -1)
                         _currentProgress = currentprogress;
-                    this.EventHandler(callEvents.ProgressChanged);
+                    this.raiseEvent(callEvents.ProgressChanged);
                 }
                 resStream.Close();
                 fs.Close();
                 _connectionState = ConnectionState.DownloadComplete;
-                this.EventHandler(callEvents.ConnectionStateChanged);
+                this.raiseEvent(callEvents.ConnectionStateChanged);
 
             } catch (Exception eee)
             {
@@ -248,7 +248,7 @@ namespace System.Net.Sockets
                 // response and the file have been closed; handlers read lastError for the message.
                 _connectionState = ConnectionState.Error;
                 _lastError = eee.Message;
-                this.EventHandler(callEvents.ConnectionStateChanged);
+                this.raiseEvent(callEvents.ConnectionStateChanged);
             }
         }
 
@@ -257,27 +257,27 @@ namespace System.Net.Sockets
         /// Fires through Form.BeginInvoke so that subscribers run on the UI thread and can touch
         /// controls; it throws if the form's handle has not been created yet.
         /// </summary>
-        private void EventHandler(callEvents e)
+        private void raiseEvent(callEvents e)
         {
             try
             {
                 // The wrapped methods take an HTTPDownloader argument, so BeginInvoke passes a copy
                 // of this instance taken now; they hand it to the subscribers, who so see the values
                 // as they were when the event was raised.
-                downloadHandle c = new downloadHandle(eventStateChanged);
-                downloadHandle c2 = new downloadHandle(eventProgressChanged);
-                downloadHandle c3 = new downloadHandle(eventSizeKnown);
+                downloadHandle callStateChanged = new downloadHandle(eventStateChanged);
+                downloadHandle callProgressChanged = new downloadHandle(eventProgressChanged);
+                downloadHandle callSizeKnown = new downloadHandle(eventSizeKnown);
                 Form f = (Form)_parent;
                 switch (e)
                 {
                     case callEvents.ConnectionStateChanged:
-                        f.BeginInvoke(c, this.MemberwiseClone());
+                        f.BeginInvoke(callStateChanged, this.MemberwiseClone());
                         break;
                     case callEvents.FileSizeKnown:
-                        f.BeginInvoke(c3, this.MemberwiseClone());
+                        f.BeginInvoke(callSizeKnown, this.MemberwiseClone());
                         break;
                     case callEvents.ProgressChanged:
-                        f.BeginInvoke(c2, this.MemberwiseClone());
+                        f.BeginInvoke(callProgressChanged, this.MemberwiseClone());
                         break;
                 }
             } catch (Exception eee)
