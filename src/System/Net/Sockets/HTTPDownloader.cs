@@ -212,7 +212,7 @@ namespace System.Net.Sockets
 
                 // The first chunk is read before the loop so that Connected is reported only once
                 // data is flowing.
-                int size = resStream.Read(ba, 0, 4096);
+                int size = resStream.Read(ba, 0, ba.Length);
 
 
                 int dl = size;
@@ -225,16 +225,15 @@ namespace System.Net.Sockets
                 while (size > 0)
                 {
                     fs.Write(ba, 0, size);
-                    size = resStream.Read(ba, 0, 4096);
+                    size = resStream.Read(ba, 0, ba.Length);
                     // The final Read returns 0, so the last pass adds nothing and raises one more
                     // ProgressChanged at the same value.
                     dl += size;
                     _downloaded = dl;
                     // Example: 8192 of 16384 bytes gives 50.0. With an unknown length of -1 the
                     // progress stays at -1.
-                    double currentprogress = ((double)dl / ((double)http_res.ContentLength)) * 100.0;
                     if (http_res.ContentLength != -1)
-                        _currentProgress = currentprogress;
+                        _currentProgress = (double)dl / http_res.ContentLength * 100.0;
                     this.raiseEvent(callEvents.ProgressChanged);
                 }
                 resStream.Close();
